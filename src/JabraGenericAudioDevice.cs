@@ -695,6 +695,7 @@ namespace IpPbx.Client.Devices.Audio.Plugins
 
 		protected virtual void TriggerHookedOffEvent(bool hookOffState, AudioMode am)
 		{
+			DeviceStateProxy?.SetHookedOff(hookOffState, am);
 		}
 
 		protected void HandleAudioLinkEvent(bool open)
