@@ -122,14 +122,14 @@ namespace JabraExample
 				Service.AddDevice(headset);
 				return true;
 			}
-			if (words[0] == "capture" || words[0] == "playback")
+			if ((words[0] == "capture" || words[0] == "playback") && rest.Length > 0)
 			{
 				var soundDevice = new SoundDevice(rest);
 				(words[0] == "capture" ? CaptureDevices : PlaybackDevices).Add(soundDevice);
 				Console.WriteLine("claimed by the headset: {0}", device != null && device.IsChannelUsedByDevice(soundDevice));
-				return rest.Length > 0;
+				return true;
 			}
-			if (headset == null)
+			if (headset == null || (!hasOnOff && new[] { "press", "state", "hook", "link", "mute", "ring", "focus" }.Contains(words[0])))
 				return false;
 
 			switch (words[0])
@@ -139,30 +139,30 @@ namespace JabraExample
 					headset = null;
 					return true;
 				case "press":
-					if (!hasOnOff || !Buttons.ContainsKey(words[1]))
+					if (!Buttons.ContainsKey(words[1]))
 						return false;
 					Service.PressButton(headset, Buttons[words[1]], isOn);
 					return true;
 				case "state":
-					if (!hasOnOff || !States.ContainsKey(words[1]))
+					if (!States.ContainsKey(words[1]))
 						return false;
 					headset.RaiseStateChanged(States[words[1]], isOn);
 					return true;
 				case "hook":
 					device.SetHookedOff(isOn);
-					return hasOnOff;
+					return true;
 				case "link":
 					device.SetAudioLink(isOn);
-					return hasOnOff;
+					return true;
 				case "mute":
 					device.SetMuted(isOn);
-					return hasOnOff;
+					return true;
 				case "ring":
 					device.SetRinger(isOn, true);
-					return hasOnOff;
+					return true;
 				case "focus":
 					device.IsInFocus = isOn;
-					return hasOnOff;
+					return true;
 				case "caller":
 					device.SetDisplayCallerInfo(rest);
 					return true;
