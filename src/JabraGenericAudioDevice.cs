@@ -487,6 +487,7 @@ namespace IpPbx.Client.Devices.Audio.Plugins
 			// The parent instance id is captured under the lock so the rest of the method can run
 			// without holding deviceSyncObject during the slow WMI and PnP calls.
 			string devicePnPDevicePath;
+			IDevice theDevice;
 			lock (deviceSyncObject)
 			{
 				if (device == null)
@@ -496,6 +497,7 @@ namespace IpPbx.Client.Devices.Audio.Plugins
 				}
 
 				devicePnPDevicePath = device.ParentInstanceId;
+				theDevice = device;
 			}
 
 			string endpointContext = ctrl?.ModuleName;
@@ -540,8 +542,8 @@ namespace IpPbx.Client.Devices.Audio.Plugins
 				string usbDevicePath = null;
 				string parentDeviceId;
 				// Climbs the PnP tree one parent at a time. The loop ends when
-				// GetParentDeviceIdFor fails or throws. It has no depth limit of its own, so it
-				// relies on the tree ending.
+				// GetParentDeviceIdFor fails, throws or finds no parent. It has no depth limit of its
+				// own, so it relies on the tree ending.
 				while (GetParentDeviceIdFor(prevParentId, out parentDeviceId))
 				{
 					string serviceName;
@@ -578,12 +580,11 @@ namespace IpPbx.Client.Devices.Audio.Plugins
 				// ignores case. The search terms are the device name, the audio device name and
 				// the product id.
 				string strToMatch = ctrl.FriendlyName?.ToUpperInvariant();
-				// JabraDevice is read again outside the lock. If the device was closed after the
-				// check at the top, this throws a NullReferenceException, and nothing in this
-				// method catches it.
-				match = ContainsName(strToMatch, JabraDevice.Name) ||
-				        ContainsName(strToMatch, JabraDevice.AudioDeviceName) ||
-				        ContainsName(strToMatch, JabraDevice.ProductId.ToString());
+				// The device captured under the lock at the top is used, so a device closed or
+				// swapped meanwhile cannot make this throw.
+				match = ContainsName(strToMatch, theDevice.Name) ||
+				        ContainsName(strToMatch, theDevice.AudioDeviceName) ||
+				        ContainsName(strToMatch, theDevice.ProductId.ToString());
 			}
 			channelBelongsLookup[endpointContext] = match;
 			Trace(String.Format("   Caching and returning value {0} for channel {1}", match, endpointContext));
@@ -1030,8 +1031,12 @@ namespace IpPbx.Client.Devices.Audio.Plugins
 
 				// Queries every PnP entity on the machine. This can be slow, so it is done once
 				// per device, in InitFromJabraSdkDevice.
-				var managementObjectSearcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity");
-				var searchResult = managementObjectSearcher.Get().Cast<ManagementBaseObject>().ToList();
+				List<ManagementBaseObject> searchResult;
+				using (var managementObjectSearcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity"))
+				using (var pnpEntities = managementObjectSearcher.Get())
+				{
+					searchResult = pnpEntities.Cast<ManagementBaseObject>().ToList();
+				}
 
 				Trace($">>> Enumerating {searchResult.Count} search result(s)");
 				foreach (var queryObj in searchResult)
@@ -1078,13 +1083,12 @@ namespace IpPbx.Client.Devices.Audio.Plugins
 							Trace("   GetParentDeviceIdFor: " + childId + " Get() failed: " + lastErrorString);
 							return false;
 						}
-						// Succeeds even when the parent id is null or empty. The caller then looks
-						// up and climbs from that value, and the next Get is expected to fail and
-						// end the walk.
+						// Fails when the parent id is null or empty, which ends the caller's walk
+						// at the topmost parent it reached.
 						parentId = dev.ParentPnpDeviceId?.ToUpperInvariant();
 
 						Trace("   GetParentDeviceIdFor: " + childId + " => <" + parentId + "> (LastError=" + dev.LastError + ")");
-						return true;
+						return !String.IsNullOrEmpty(parentId);
 					}
 				}
 			}
