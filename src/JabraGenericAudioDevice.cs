@@ -500,10 +500,10 @@ namespace IpPbx.Client.Devices.Audio.Plugins
 				theDevice = device;
 			}
 
-			string endpointContext = ctrl?.ModuleName;
-			Trace("IsChannelUsedByDevice(Chan=" + ctrl?.FriendlyName + ", Dev=" + FriendlyName + "), AudioEndpointID=" + endpointContext);
+			string audioEndpointId = ctrl?.ModuleName;
+			Trace("IsChannelUsedByDevice(Chan=" + ctrl?.FriendlyName + ", Dev=" + FriendlyName + "), AudioEndpointID=" + audioEndpointId);
 
-			if (String.IsNullOrEmpty(endpointContext))
+			if (String.IsNullOrEmpty(audioEndpointId))
 			{
 				Trace("   Empty module name, returning false");
 				return false;
@@ -513,9 +513,9 @@ namespace IpPbx.Client.Devices.Audio.Plugins
 			// Results are cached per endpoint module name, and the cache is never cleared. A
 			// channel once judged foreign stays foreign for the life of this object, even after
 			// the headset is swapped through JabraDevice.
-			if (channelBelongsLookup.TryGetValue(endpointContext, out result))
+			if (channelBelongsLookup.TryGetValue(audioEndpointId, out result))
 			{
-				Trace(String.Format("   Returning cached value {0} for channel {1}", result, endpointContext));
+				Trace(String.Format("   Returning cached value {0} for channel {1}", result, audioEndpointId));
 				return result;
 			}
 
@@ -524,7 +524,7 @@ namespace IpPbx.Client.Devices.Audio.Plugins
 			string audioEndpointParentDeviceId = null;
 			try
 			{
-				audioEndpointParentDeviceId = MmDevice.GetAudioEndpointParentDeviceId(endpointContext);
+				audioEndpointParentDeviceId = MmDevice.GetAudioEndpointParentDeviceId(audioEndpointId);
 			}
 			catch (Exception e)
 			{
@@ -586,8 +586,8 @@ namespace IpPbx.Client.Devices.Audio.Plugins
 				        ContainsName(strToMatch, theDevice.AudioDeviceName) ||
 				        ContainsName(strToMatch, theDevice.ProductId.ToString());
 			}
-			channelBelongsLookup[endpointContext] = match;
-			Trace(String.Format("   Caching and returning value {0} for channel {1}", match, endpointContext));
+			channelBelongsLookup[audioEndpointId] = match;
+			Trace(String.Format("   Caching and returning value {0} for channel {1}", match, audioEndpointId));
 			return match;
 		}
 
